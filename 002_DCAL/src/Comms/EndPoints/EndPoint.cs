@@ -216,5 +216,14 @@ namespace DCAL.Comms.EndPoints
       endPointInfo.ConnectionString = connectionString;
       return endPointInfo;
     }
+
+    /// <summary>
+    /// Builds the endpoint info of T from the parameters of its configuration section.
+    /// </summary>
+    public static IEndPointInfo GetEndPointInfoFromConfig<T>() where T : IComEndPoint, new()
+    {
+      var config = GetEndPointConfiguration<T>();
+      return new T().GetEndPointInfo(config.Parameters);
+    }
   }
 }

@@ -69,17 +69,21 @@ namespace DCAL.Comms.EndPoints
 
       if (info.Mode == NetworkEndPointInfo.OperatingMode.Server)
       {
-        foreach (Connection conn in _connections)
+        // A read thread that sees its peer close removes its connection under the same lock.
+        lock (this)
         {
-          // A zero linger timeout makes Close reset the socket rather than wait for unsent data.
-          conn.Client.LingerState = new LingerOption(true, 0);
-          conn.Client.GetStream().Close();
-          conn.Client.Close();
-          // Aborting the read thread ends its blocking read; the stream is closed first, so a
-          // pending read fails anyway.
-          conn.Thread.Abort();
+          foreach (Connection conn in _connections)
+          {
+            // A zero linger timeout makes Close reset the socket rather than wait for unsent data.
+            conn.Client.LingerState = new LingerOption(true, 0);
+            conn.Client.GetStream().Close();
+            conn.Client.Close();
+            // Aborting the read thread ends its blocking read; the stream is closed first, so a
+            // pending read fails anyway.
+            conn.Thread.Abort();
+          }
+          _connections.Clear();
         }
-        _connections.Clear();
         // The listener is stopped before the accept thread is aborted, so AcceptTcpClient throws
         // instead of taking a new client.
         _serverListener.Stop();

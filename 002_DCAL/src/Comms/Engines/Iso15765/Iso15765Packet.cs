@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DCAL.Comms.Engines.CAN;
 
 namespace DCAL.Comms.Engines.Iso15765
@@ -8,11 +9,30 @@ namespace DCAL.Comms.Engines.Iso15765
         private AddressFormat _addressFormat;
         private byte _targetAddress;
         private byte _sourceAddress;
+        private byte _addressExtension;
 
         public AddressFormat AddressFormat
         {
             get { return _addressFormat; }
             set { _addressFormat = value; }
+        }
+
+        public byte TargetAddress
+        {
+            get { return _targetAddress; }
+        }
+
+        public byte SourceAddress
+        {
+            get { return _sourceAddress; }
+        }
+
+        /// <summary>
+        /// The first data byte of a frame in mixed addressing.
+        /// </summary>
+        public byte AddressExtension
+        {
+            get { return _addressExtension; }
         }
 
         /// <summary>
@@ -43,14 +63,23 @@ namespace DCAL.Comms.Engines.Iso15765
 
         public Iso15765Packet(AddressFormat format, byte target, byte source, params byte[] data) {
             _addressFormat = format;
+            _targetAddress = target;
+            _sourceAddress = source;
+            Data = data;
         }
 
         public Iso15765Packet(CANPacket packet)
         {
+            Type = packet.Type;
+            ExtendedId = packet.ExtendedId;
+            Data = packet.Data;
             if (packet.Type == PacketType.Extended)
             { 
-                if((packet.ExtendedId & 0x1FFF0000) == 0x18DA)
+                if((packet.ExtendedId & 0x1FFF0000) == 0x18DA0000)
                 {
+                    _addressFormat = AddressFormat.NormalFixed;
+                    _targetAddress = (byte)(packet.ExtendedId >> 8);
+                    _sourceAddress = (byte)packet.ExtendedId;
                 }
             }
         }
@@ -100,7 +129,31 @@ namespace DCAL.Comms.Engines.Iso15765
             return iso;
         }
 
-        protected virtual Iso15765Packet FromMixedMode(CANPacket packet) { throw new Exception(); }
+        protected virtual Iso15765Packet FromNormalMode(CANPacket packet)
+        {
+            var format = packet.Type == PacketType.Extended ? AddressFormat.Normal29Bit : AddressFormat.Normal11Bit;
+            return new Iso15765Packet(format, 0, 0, packet.Data) { Type = packet.Type, ExtendedId = packet.ExtendedId };
+        }
+
+        /// <summary>
+        /// The first data byte is the address extension. A 29-bit identifier must be 0x18CE&lt;TA&gt;&lt;SA&gt;
+        /// (physical) or 0x18CD&lt;TA&gt;&lt;SA&gt; (functional), and gives the target and source addresses.
+        /// </summary>
+        protected virtual Iso15765Packet FromMixedMode(CANPacket packet)
+        {
+            var iso = new Iso15765Packet(AddressFormat.Mixed11Bit, 0, 0, packet.Data.Skip(1).ToArray()) { Type = packet.Type, ExtendedId = packet.ExtendedId, _addressExtension = packet.Data[0] };
+            if (packet.Type == PacketType.Extended)
+            {
+                if ((packet.ExtendedId & 0x1FFF0000) != 0x18CE0000 && (packet.ExtendedId & 0x1FFF0000) != 0x18CD0000)
+                {
+                    throw new Exception();
+                }
+                iso._addressFormat = AddressFormat.Mixed29Bit;
+                iso._targetAddress = (byte)(packet.ExtendedId >> 8);
+                iso._sourceAddress = (byte)packet.ExtendedId;
+            }
+            return iso;
+        }
         protected virtual Iso15765Packet FromFixedNormalMode(CANPacket packet) 
         {
 
@@ -110,13 +163,13 @@ namespace DCAL.Comms.Engines.Iso15765
 
             if (packet.Type == PacketType.Extended)
             {
-                if ((packet.ExtendedId & 0x1FFF0000) == 0x18DA)
+                if ((packet.ExtendedId & 0x1FFF0000) == 0x18DA0000)
                 {
-                    throw new Exception();
+                    return new Iso15765Packet(packet);
                 }
-                else if ((packet.ExtendedId & 0x1FFF0000) == 0x18DB)
+                else if ((packet.ExtendedId & 0x1FFF0000) == 0x18DB0000)
                 {
-                    throw new Exception();
+                    return new Iso15765Packet(AddressFormat.NormalFixed, (byte)(packet.ExtendedId >> 8), (byte)packet.ExtendedId, packet.Data) { Type = packet.Type, ExtendedId = packet.ExtendedId };
                 }
             }
             else 
@@ -127,6 +180,13 @@ namespace DCAL.Comms.Engines.Iso15765
             throw new Exception(); 
         
         }
-        protected virtual Iso15765Packet FromExtendedMode(CANPacket packet) { throw new Exception(); }
+        /// <summary>
+        /// The first data byte is the target address.
+        /// </summary>
+        protected virtual Iso15765Packet FromExtendedMode(CANPacket packet)
+        {
+            var format = packet.Type == PacketType.Extended ? AddressFormat.Extended29Bit : AddressFormat.Extended11Bit;
+            return new Iso15765Packet(format, packet.Data[0], 0, packet.Data.Skip(1).ToArray()) { Type = packet.Type, ExtendedId = packet.ExtendedId };
+        }
     }
 }
