@@ -111,8 +111,30 @@ namespace Tests
       Assert.Equal(shortPacket, Next(clientReceived));
       Assert.Equal(longPacket.Concat(shortPacket), client.ReadDataBuffer());
 
+      // A length prefix that arrives in two segments still frames the packet.
+      var peer = new TcpClient(serverInfo.IPAddress.ToString(), serverInfo.Port) { NoDelay = true };
+      peer.GetStream().Write(new byte[] { 0x03 }, 0, 1);
+      Thread.Sleep(200);
+      peer.GetStream().Write(new byte[] { 0x00, 0x10, 0x02, 0x3E }, 0, 4);
+      Assert.Equal(shortPacket, Next(serverReceived));
+
+      // The server sends while more clients connect, and its accept thread adds them to the
+      // connections that Send goes through.
+      var others = Enumerable.Range(0, 5).Select(i => new NetworkEndPoint()).ToArray();
+      var connecting = new Thread(() => { foreach (var other in others) other.Connect(clientInfo); });
+      connecting.Start();
+      while (connecting.IsAlive)
+      {
+        server.Send(shortPacket);
+      }
+      foreach (var other in others)
+      {
+        other.Disconnect();
+      }
+
       client.Disconnect();
       server.Disconnect();
+      peer.Close();
       Assert.False(client.Connected);
       Assert.False(server.Connected);
     }

@@ -24,7 +24,9 @@ namespace Tests
       {
         var fromStream = new HexFile(new MemoryStream(Encoding.ASCII.GetBytes(Image)), 0, 0xFF);
         var fromPath = new HexFile(path, 0, 0xFF);
-        foreach (var hex in new[] { fromStream, fromPath })
+        // Line endings other than the platform's split the records just the same.
+        var fromOtherEndings = new HexFile(new MemoryStream(Encoding.ASCII.GetBytes(Image.Replace(Environment.NewLine, "\r"))), 0, 0xFF);
+        foreach (var hex in new[] { fromStream, fromPath, fromOtherEndings })
         {
           var page = Assert.Single(hex.Pages);
           Assert.Equal(0u, page.StartAddress);

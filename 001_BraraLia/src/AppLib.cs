@@ -32,9 +32,9 @@ namespace BraraLia {
             using (StreamReader tr = new StreamReader(file)){
                 try {
                     string firmwareFile = tr.ReadToEnd();
-                    // Splitting on Environment.NewLine means a file whose line endings differ from
-                    // the platform's is treated as one long line.
-                    string[] lines = firmwareFile.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                    // Splitting on both CR and LF reads CRLF, LF and CR files alike, whatever the
+                    // platform's line ending.
+                    string[] lines = firmwareFile.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     uint TotalLen = 0;
                     List<byte> Bytes = new List<byte>();
                     byte[] binary;
@@ -290,10 +290,10 @@ namespace BraraLia {
             m_Application = new List<byte[]>();
 
             Stream fs = p_appFile;
-            // Only whole messages are taken from the application image, and a partial tail is
-            // ignored. The calibration reader handles its tail as a shorter final message instead.
+            // As in the calibration reader, a partial tail goes out as a shorter final message.
             int lInstructionCount = (int)(fs.Length / m_Header.DataBytesPerMessage);
             uint address = 0xC08000;
+            int lRemainder = (int)(fs.Length % m_Header.DataBytesPerMessage);
             //read out all the whole messages
             for (int i = 0; i < lInstructionCount; i++) {
                 byte[] buffer = new byte[m_Header.DataBytesPerMessage + 3];
@@ -303,6 +303,15 @@ namespace BraraLia {
                 fs.Read(buffer, 3, (int)m_Header.DataBytesPerMessage);
                 m_Application.Add(buffer);
                 address += (uint)m_Header.DataBytesPerMessage;
+            }
+            // now get the partial message
+            if (lRemainder > 0) {
+                byte[] buffer = new byte[lRemainder + 3];
+                buffer[2] = (byte)(address & 0xFF);
+                buffer[1] = (byte)((address >> 8) & 0xFF);
+                buffer[0] = (byte)((address >> 16) & 0xFF);
+                fs.Read(buffer, 3, lRemainder);
+                m_Application.Add(buffer);
             }
             fs.Close();
         }

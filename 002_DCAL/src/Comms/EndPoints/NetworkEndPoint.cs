@@ -85,8 +85,10 @@ namespace DCAL.Comms.EndPoints
           _connections.Clear();
         }
         // The listener is stopped before the accept thread is aborted, so AcceptTcpClient throws
-        // instead of taking a new client.
+        // instead of taking a new client and the accept loop ends. Mono crashes when an abort lands
+        // while that thread is still throwing, so it is given time to end first.
         _serverListener.Stop();
+        _serverThread.Join(1000);
         _serverThread.Abort();
       }
       else
@@ -120,23 +122,30 @@ namespace DCAL.Comms.EndPoints
 
     /// <summary>
     /// Each packet goes to every open connection, prefixed with its length as two little-endian
-    /// bytes; for example, 300 bytes gives 0x2C 0x01.
+    /// bytes; for example, 300 bytes gives 0x2C 0x01. A payload over 65535 bytes does not fit the
+    /// prefix and is refused.
     /// </summary>
     public override void Send(byte[] data, int timeout)
     {
       byte[] lengthData = new byte[2];
 
-			foreach (Connection conn in _connections)
-			{
-				NetworkStream stream = conn.Client.GetStream();
-        lengthData[0] = (byte)((data.Length & 0xFF));
-        // Only the low 16 bits are sent, so a payload over 65535 bytes gets a prefix that does not
-        // match its length.
-        lengthData[1] = (byte)((data.Length >> 8));
+      if (data.Length > 0xFFFF)
+      {
+        throw new ArgumentException("A packet holds at most 65535 bytes", "data");
+      }
+      // The server and read threads add and remove connections under the same lock.
+      lock (this)
+      {
+        foreach (Connection conn in _connections)
+        {
+          NetworkStream stream = conn.Client.GetStream();
+          lengthData[0] = (byte)((data.Length & 0xFF));
+          lengthData[1] = (byte)((data.Length >> 8));
 
-        stream.Write(lengthData, 0, lengthData.Length);
-				stream.Write(data, 0, data.Length);
-			}
+          stream.Write(lengthData, 0, lengthData.Length);
+          stream.Write(data, 0, data.Length);
+        }
+      }
     }
 
     public override void FlushReceiveBuffers()
@@ -197,9 +206,14 @@ namespace DCAL.Comms.EndPoints
 					NetworkStream stream = (connection as Connection).Client.GetStream();
 		
           NetworkEndPoint endPoint = (connection as Connection).EndPoint;
-          // A zero read means the peer closed the connection. A one-byte read is not retried, so
-          // the length can be taken from a partial prefix.
-          if (stream.Read(byteLength, 0, byteLength.Length) == 0) //first 2 bytes of payload tell us...
+          int prefixRead = stream.Read(byteLength, 0, byteLength.Length);
+          // A prefix split over two segments is completed with a second read.
+          if (prefixRead == 1)
+          {
+            prefixRead = stream.Read(byteLength, 1, 1);
+          }
+          // A zero read means the peer closed the connection.
+          if (prefixRead == 0) //first 2 bytes of payload tell us...
 					{
             endPoint.DisconnectClient(connection as Connection); //!!! stream is dead, must rebuild endpoint !!!
 					}
@@ -216,9 +230,9 @@ namespace DCAL.Comms.EndPoints
 							offset += bytesRead;
 						}
 
-						// A zero-length packet leaves bytesRead at 0 and is treated as a closed
-						// stream, not as an empty message.
-						if (bytesRead == 0)
+						// A stream that ends before the whole packet is read is dead; a zero-length
+						// packet is an empty message.
+						if (offset < data.Length)
 						{
 							endPoint.DisconnectClient(connection as Connection); //!!! stream is dead, must rebuild endpoint !!!
 						}
@@ -252,6 +266,11 @@ namespace DCAL.Comms.EndPoints
 					client.LingerState = new LingerOption(true, 0);
 					parentEndPoint.AddNewConnection(parentEndPoint, client);
 				}
+				catch (InvalidOperationException)
+				{
+					// The listener has been stopped; accepting again would throw at once, forever.
+					break;
+				}
 				catch (Exception)
 				{
 				}
@@ -276,7 +295,10 @@ namespace DCAL.Comms.EndPoints
 			Connection connection = new Connection(client, thread, endPoint);
 			// The connection is added to the list before its thread starts, so its read thread
 			// never sees it missing.
-			_connections.Add(connection);
+			lock (this)
+			{
+				_connections.Add(connection);
+			}
 			thread.Name = "ReadThread";
 			thread.Start(connection);
 		}
