@@ -280,9 +280,9 @@ namespace BraraLia {
                 buffer[0] = (byte)((address >> 16) & 0xFF);
                 // The return value of Read is not checked, so a short read leaves zeros at the end
                 // of the buffer.
-                p_fs.Read(buffer, 3, (int)m_Header.DataBytesPerMessage);
+                p_fs.Read(buffer, 3, m_Header.DataBytesPerMessage);
                 m_ProgrammingInstructions.Add(buffer);
-                address += (uint)m_Header.DataBytesPerMessage;
+                address += m_Header.DataBytesPerMessage;
             }
         }
 
@@ -300,9 +300,9 @@ namespace BraraLia {
                 buffer[2] = (byte)(address & 0xFF);
                 buffer[1] = (byte)((address >> 8) & 0xFF);
                 buffer[0] = (byte)((address >> 16) & 0xFF);
-                fs.Read(buffer, 3, (int)m_Header.DataBytesPerMessage);
+                fs.Read(buffer, 3, m_Header.DataBytesPerMessage);
                 m_Application.Add(buffer);
-                address += (uint)m_Header.DataBytesPerMessage;
+                address += m_Header.DataBytesPerMessage;
             }
             // now get the partial message
             if (lRemainder > 0) {
@@ -320,20 +320,20 @@ namespace BraraLia {
             m_Calibration = new List<byte[]>();
 
             Stream fs = p_file;
-            int lInstructionCount = (int)(fs.Length / (int)m_Header.DataBytesPerMessage);
+            int lInstructionCount = (int)(fs.Length / m_Header.DataBytesPerMessage);
             uint address = 0xc05000;
             // For example, a 100-byte file at 16 bytes per message gives 6 full messages plus a
             // final message of 4 data bytes, which sits at 0xC05060.
-            int lRemainder = (int)(fs.Length % (int)m_Header.DataBytesPerMessage);
+            int lRemainder = (int)(fs.Length % m_Header.DataBytesPerMessage);
             // read out all the whole messages
             for (int i = 0; i < lInstructionCount; i++) {
                 byte[] buffer = new byte[m_Header.DataBytesPerMessage + 3];
                 buffer[2] = (byte)(address & 0xFF);
                 buffer[1] = (byte)((address >> 8) & 0xFF);
                 buffer[0] = (byte)((address >> 16) & 0xFF);
-                fs.Read(buffer, 3, (int)m_Header.DataBytesPerMessage);
+                fs.Read(buffer, 3, m_Header.DataBytesPerMessage);
                 m_Calibration.Add(buffer);
-                address += (uint)m_Header.DataBytesPerMessage;
+                address += m_Header.DataBytesPerMessage;
             }
             // now get the partial message
             if (lRemainder > 0) {

@@ -70,7 +70,7 @@ namespace DCAL.Comms.EndPoints
 
     public static IPAddress IPAddressFromstring(string value)
     {
-      return IPAddress.Parse((string)value);
+      return IPAddress.Parse(value);
     }
 
     public static int PortFromString(string value)
