@@ -82,7 +82,7 @@ namespace BraraLia {
         /// <returns></returns>
         private byte[] process_line(string ln) {
             byte[] ret;
-            uint start, len;
+            uint start;
             byte data;
             string rec = ln.Substring(0, 1);
             if (rec != "S") {

@@ -72,14 +72,12 @@ namespace DCAL.Comms.EndPoints
     /// </summary>
     public static IList<EndPointLocation> QueryEndPointLocation(string type, bool supressNotFoundException, params object[] args)
     {
-      Type T = Type.GetType(type);
-      return QueryEndPointLocation(T, supressNotFoundException, args);
+      return QueryEndPointLocation(Type.GetType(type), supressNotFoundException, args);
     }
 
     public static IList<EndPointLocation> QueryEndPointLocation(string type, params object[] args)
     {
-      Type T = Type.GetType(type);
-      return QueryEndPointLocation(T, args);
+      return QueryEndPointLocation(Type.GetType(type), args);
     }
 
     /// <summary>
@@ -107,8 +105,7 @@ namespace DCAL.Comms.EndPoints
         var result = T.InvokeMember(attributes[0].MethodName, BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, args);
         // Only a List<EndPointLocation> is accepted; any other return type, including another
         // IList implementation, comes back as null.
-        var list = result as List<EndPointLocation>;
-        return list;
+        return result as List<EndPointLocation>;
       }
       catch (Exception ex)
       {
@@ -150,8 +147,7 @@ namespace DCAL.Comms.EndPoints
         // The query method is always called with two arguments, the connection string and the
         // dictionary, so its signature must take exactly those.
         var result = T.InvokeMember(attributes[0].MethodName, BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, new object[] {connectString, args});
-        var endPointInfo = result as IEndPointInfo;
-        return endPointInfo;
+        return result as IEndPointInfo;
       }
       catch (Exception ex)
       {
@@ -200,8 +196,7 @@ namespace DCAL.Comms.EndPoints
     /// <returns></returns>
     public static DCAL.Config.EndPointConfig GetEndPointConfiguration<T>() where T : IComEndPoint
     {
-      Type endPointType = typeof(T);
-      return GetEndPointConfiguration(endPointType);
+      return GetEndPointConfiguration(typeof(T));
     }
 
     public static IEndPointInfo GetEndPointInfoFromConfig(string type, string connectionString)

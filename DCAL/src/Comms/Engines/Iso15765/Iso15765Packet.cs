@@ -159,7 +159,7 @@ namespace DCAL.Comms.Engines.Iso15765
 
             // Wraps the raw data only to classify it. An unknown type nibble throws before the
             // identifier is checked.
-            var element = new Iso15765Packet() { Data = packet.Data }.GetFrameType();
+            new Iso15765Packet() { Data = packet.Data }.GetFrameType();
 
             if (packet.Type == PacketType.Extended)
             {
