@@ -291,11 +291,11 @@ namespace BraraLia {
 
             Stream fs = p_appFile;
             // As in the calibration reader, a partial tail goes out as a shorter final message.
-            int lInstructionCount = (int)(fs.Length / m_Header.DataBytesPerMessage);
+            int lMessageCount = (int)(fs.Length / m_Header.DataBytesPerMessage);
             uint address = 0xC08000;
             int lRemainder = (int)(fs.Length % m_Header.DataBytesPerMessage);
             //read out all the whole messages
-            for (int i = 0; i < lInstructionCount; i++) {
+            for (int i = 0; i < lMessageCount; i++) {
                 byte[] buffer = new byte[m_Header.DataBytesPerMessage + 3];
                 buffer[2] = (byte)(address & 0xFF);
                 buffer[1] = (byte)((address >> 8) & 0xFF);
@@ -320,13 +320,13 @@ namespace BraraLia {
             m_Calibration = new List<byte[]>();
 
             Stream fs = p_file;
-            int lInstructionCount = (int)(fs.Length / m_Header.DataBytesPerMessage);
+            int lMessageCount = (int)(fs.Length / m_Header.DataBytesPerMessage);
             uint address = 0xc05000;
             // For example, a 100-byte file at 16 bytes per message gives 6 full messages plus a
             // final message of 4 data bytes, which sits at 0xC05060.
             int lRemainder = (int)(fs.Length % m_Header.DataBytesPerMessage);
             // read out all the whole messages
-            for (int i = 0; i < lInstructionCount; i++) {
+            for (int i = 0; i < lMessageCount; i++) {
                 byte[] buffer = new byte[m_Header.DataBytesPerMessage + 3];
                 buffer[2] = (byte)(address & 0xFF);
                 buffer[1] = (byte)((address >> 8) & 0xFF);

@@ -157,8 +157,8 @@ namespace DCAL.Comms.EndPoints
       var result = new List<EndPoint.EndPointLocation>();
       // Needs the section to be a NetworkEndPointConfigSection; otherwise the cast gives null and
       // the loop throws.
-      var locations = EndPoint.GetEndPointConfiguration(typeof(DCAL.Comms.EndPoints.NetworkEndPoint)) as NetworkEndPointConfig;
-      foreach (string connectionString in locations.Locations.Values)
+      var config = EndPoint.GetEndPointConfiguration(typeof(NetworkEndPoint)) as NetworkEndPointConfig;
+      foreach (string connectionString in config.Locations.Values)
       {
         // The location name is dropped; only the address goes on as the connection string.
         result.Add(new EndPoint.EndPointLocation(connectionString, "", typeof(NetworkEndPointInfo)));
